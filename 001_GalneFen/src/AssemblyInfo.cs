@@ -1,0 +1,5 @@
+using System.Reflection;
+using System.Resources;
+using System.Runtime.Versioning;
+
+[assembly : AssemblyVersion("1.4.7.0")]
