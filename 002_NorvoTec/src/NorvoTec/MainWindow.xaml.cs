@@ -87,7 +87,7 @@ namespace NorvoTec
 
         void SetupProc()
         {
-            RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+            RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
             if(rk != null)
             {
                 rk.SetValue("galnefen", ProgramFilesDir() + "\\GalneFen\\galnefen.exe /minimized");
