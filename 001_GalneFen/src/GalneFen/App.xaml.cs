@@ -87,7 +87,7 @@ namespace GalneFen
                 //    network via restore_routes and restore_dns, or
                 //2) The user going to the GalneFen miniBar and clicking 'Disconnect' to do the same
                 //
-                if (mainWindow.status != State.Disconnected)
+                if (mainWindow.status != GalneFen.MainWindow.ConnectionStatus.Disconnected)
                 {
                     if (mainWindow.currentConnectionType == VPNType.OpenVPN)
                     {

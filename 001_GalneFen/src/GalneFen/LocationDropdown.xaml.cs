@@ -35,7 +35,7 @@ namespace GalneFen
         /// the lowercased country with spaces as hyphens, e.g. "New Zealand" gives
         /// "flag-new-zealand".
         /// </summary>
-        public void SetDetails(string country, string city, int cityId, string type, string title, string icon)
+        public void SetDetails(string country, string city, int cityId, string type, string title = "", string icon = "")
         {
             this.country = country;
             this.city = city;

@@ -295,7 +295,7 @@ namespace GalneFen
                 }
                 locationDropdown.SetDetails(defaultLoc.country, defaultLoc.city, defaultLoc.city_id, defaultLoc.type, (string)key.GetValue("lastConnectedTitle"), (string)key.GetValue("lastConnectedIcon"));
             }
-            PopulateSelector(mainWindow.locationsPage.selector, false);
+            PopulateSelector(mainWindow.mainContentPage.locationsPage.selector, false);
             
             return true;
         }
@@ -358,7 +358,7 @@ namespace GalneFen
 
                 selector.AddItem(uk, "Other streaming service (UK)", "Enjoy your favourite UK streaming service", "streaming-other-uk");
                 selector.AddItem(us, "Other streaming service (US)", "Enjoy your favourite US streaming service", "streaming-other-us");
-                selector.AddItem(au, "Other streaming service (Australia)", "Enjoy your favourite Australia streaming service", "streaming-other-us");
+                selector.AddItem(au, "Other streaming service (Australia)", "Enjoy your favourite Australia streaming service", "streaming-other-au");
             }
             else if (favourites) {
                 bool noFavourites = true;

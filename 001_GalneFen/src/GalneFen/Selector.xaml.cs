@@ -128,11 +128,11 @@ namespace GalneFen
 
             if (connectMouseDown == i)
             {
-                if (mw.status == MainWindow.Status.NOT_CONNECTED)
+                if (mw.status == MainWindow.ConnectionStatus.Disconnected)
                 {
                     // Shows the main page before connecting so connection progress is on screen.
                     mw.mainContentPage.fraPages.Navigate(mw.mainContentPage.mainPage);
-                    mw.mainPage.SetConnectLocation(i.location);
+                    mw.mainContentPage.mainPage.SetConnectLocation(i.location);
                     mw.DoConnect();
                 }
                 else
@@ -234,14 +234,14 @@ namespace GalneFen
                 MainWindow mw = (MainWindow)Application.Current.MainWindow;
                 // When disconnected this only sets the target location; while connected, the user
                 // is asked before reconnecting.
-                if (mw.status == MainWindow.Status.NOT_CONNECTED)
+                if (mw.status == MainWindow.ConnectionStatus.Disconnected)
                 {
                     if (i.isStreaming) {
-                        mw.mainPage.SetConnectLocation(i.location, i.sTitle, i.sIcon);
+                        mw.mainContentPage.mainPage.SetConnectLocation(i.location, i.sTitle, i.sIcon);
                     }
                     else {
                         // Plain locations pass empty title and icon.
-                        mw.mainPage.SetConnectLocation(i.location, "", "");                        
+                        mw.mainContentPage.mainPage.SetConnectLocation(i.location, "", "");                        
                     }
                 }
                 else
@@ -357,7 +357,7 @@ namespace GalneFen
             mw.doReconnect = true;
             mw.mainContentPage.fraPages.Navigate(mw.mainContentPage.mainPage);
             new System.ComponentModel.BackgroundWorker();
-            mw.mainPage.SetConnectLocation(reconnectLocation);
+            mw.mainContentPage.mainPage.SetConnectLocation(reconnectLocation);
             mw.DoDisconnect();
         }
 

@@ -129,7 +129,7 @@ namespace GalneFen {
         /// PROCESSOR_ARCHITEW6432 is set only for a 32-bit process on 64-bit Windows. In that case,
         /// or in a 64-bit process, the x86 Program Files folder is used.
         /// </summary>
-        static string ProgramFilesDir() {
+        internal static string ProgramFilesDir() {
             if (8 == IntPtr.Size
                 || (!String.IsNullOrEmpty(Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432")))) {
                 return Environment.GetEnvironmentVariable("ProgramFiles(x86)");
