@@ -5,9 +5,12 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Text;
 using System.Threading;
 using GarteDex::GarteDex;
+using Microsoft.Win32;
 using Xunit;
 
 namespace GalneFen.Tests
@@ -15,8 +18,8 @@ namespace GalneFen.Tests
     /// <summary>
     /// GarteDex's OpenVPN process control under Mono (MONO_IOMAP=all maps its backslash paths),
     /// with ProgramFiles(x86) pointing at a temporary folder and a shell script standing in for
-    /// openvpn_vpnc.exe. The script never prints "Initialization Sequence Completed", whose
-    /// routes need WMI.
+    /// openvpn_vpnc.exe (and for tapinstall.exe). The script never prints "Initialization
+    /// Sequence Completed", whose routes need WMI.
     /// </summary>
     public class OpenVpnTests
     {
@@ -106,6 +109,35 @@ namespace GalneFen.Tests
             {
                 management.Stop();
                 File.WriteAllText(Path.Combine(dir, "stop"), "");
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void FixTapSkipsKeysWithoutDriverDescAndInstallsTheDriver()
+        {
+            // The helper's constructor needs WMI, so fixTAP runs on an uninitialized helper.
+            string root = Path.Combine(Path.GetTempPath(), "galnefen-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(root, "GalneFen", "openvpn");
+            string tapinstall = Path.Combine(dir, "tapinstall.exe");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(tapinstall, "#!/bin/sh\necho \"$@\" > '" + dir + "/installed'\n");
+            Process.Start("chmod", "+x " + tapinstall).WaitForExit();
+            Environment.SetEnvironmentVariable("ProgramFiles(x86)", root);
+
+            string classKey = @"SYSTEM\ControlSet001\Control\Class\{4D36E972-E325-11CE-BFC1-08002BE10318}";
+            Registry.LocalMachine.CreateSubKey(classKey + @"\0000").SetValue("DriverDesc", "Some Ethernet Adapter");
+            Registry.LocalMachine.CreateSubKey(classKey + @"\Properties");
+            GalneFenHelper helper = (GalneFenHelper)FormatterServices.GetUninitializedObject(typeof(GalneFenHelper));
+            GC.SuppressFinalize(helper);
+            try
+            {
+                typeof(GalneFenHelper).GetMethod("fixTAP", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(helper, null);
+                Assert.Equal("install " + root + @"\GalneFen\openvpn\OemVista.inf tap0901", File.ReadAllText(Path.Combine(dir, "installed")).Trim());
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(classKey);
                 Directory.Delete(root, true);
             }
         }

@@ -48,21 +48,14 @@ namespace GalneFen
             // CultureNotFoundException. The diagnostics window reads this culture for its language
             // tag.
             Thread.CurrentThread.CurrentUICulture = new CultureInfo(language.Replace('_', '-'));
-
-            //Make sure our socket is properly closed on exit
-            AppDomain.CurrentDomain.ProcessExit += new EventHandler(CurrentDomain_ProcessExit);
         }
 
-        private void CurrentDomain_ProcessExit(object sender, EventArgs e)
-        {
-            System.Console.WriteLine("*** ProcessExit called");
-
-            // ProcessExit may run off the UI thread, so CloseRoutine is marshalled to the
-            // dispatcher because it touches the main window. Invoke blocks until it finishes.
-            Current.Dispatcher.Invoke((Action)(() => CloseRoutine()));
-        }
-
-        private void CloseRoutine()
+        /// <summary>
+        /// Makes sure our socket is properly closed on exit. The main window runs this from its
+        /// Closing event, on the UI thread while it is still Application.MainWindow; Shutdown
+        /// raises that event too.
+        /// </summary>
+        internal void CloseRoutine()
         {
             MainWindow mainWindow = (MainWindow)System.Windows.Application.Current.MainWindow;
 

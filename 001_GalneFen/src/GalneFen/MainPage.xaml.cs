@@ -61,6 +61,7 @@ namespace GalneFen
 
         private void LocationUpdateTimer_Tick (object sender, EventArgs e)
         {
+            mainWindow = (MainWindow)Application.Current.MainWindow;
             if (mainWindow.isBusiness) {
                 Console.WriteLine("=== IS BUSINESS - GETTING LOCATIONS");
                 PopulateLocations();
@@ -255,9 +256,9 @@ namespace GalneFen
                         }
 
                         Location loc = new Location(
-                            region.name,
-                            city.name,
-                            city.id,
+                            (string)region.name,
+                            (string)city.name,
+                            (int)city.id,
                             false,
                             false,
                             false,

@@ -234,8 +234,12 @@ namespace GalneFen
                 return;
             }
 
-            string config = SettingsControl.ProgramFilesDir() + "\\GalneFen\\galnefen.ovpn";
-            File.WriteAllText(config, "client\r\ndev tun\r\nproto " + Settings.getString("openVpnProto", "udp") + "\r\nremote " + server + " " + Settings.getInt("openVpnPortNum", 1194) + "\r\nnobind\r\npersist-key\r\npersist-tun\r\nauth-user-pass\r\n");
+            // The app may not write to the program folder, so the config goes to the user's temp
+            // folder. OpenVPN reads a backslash in a config file as an escape, so the CA path
+            // shipped beside the other OpenVPN files doubles them.
+            string config = Path.Combine(Path.GetTempPath(), "galnefen.ovpn");
+            string ca = (SettingsControl.ProgramFilesDir() + "\\GalneFen\\openvpn\\ca.crt").Replace("\\", "\\\\");
+            File.WriteAllText(config, "client\r\ndev tun\r\nproto " + Settings.getString("openVpnProto", "udp") + "\r\nremote " + server + " " + Settings.getInt("openVpnPortNum", 1194) + "\r\nca \"" + ca + "\"\r\nnobind\r\npersist-key\r\npersist-tun\r\nauth-user-pass\r\n");
             // The helper joins all but the last two words back into the path.
             doCmd("ovpn_setup " + config + " " + vpnUsername + " " + vpnPassword);
             doCmd("ovpn_connect");
@@ -272,6 +276,11 @@ namespace GalneFen
                 // connects to it to send SIGTERM.
                 ovpnSocket.Close();
                 doCmd("ovpn_disconnect");
+                // ovpn_disconnect only signals OpenVPN; a new one may start once the old one exits.
+                for (int tries = 0; tries < 20 && doCmd("ovpn_status") != "Disconnected"; tries++)
+                {
+                    Thread.Sleep(250);
+                }
             }
             doCmd("restore_routes");
             doCmd("restore_dns");
@@ -423,6 +432,11 @@ namespace GalneFen
                 DoDisconnect();
             }
             Application.Current.Shutdown();
+        }
+
+        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            ((App)Application.Current).CloseRoutine();
         }
 
         private void fraPages_Navigated(object sender, NavigationEventArgs e)

@@ -297,7 +297,7 @@ namespace GarteDex
                     {
                         Console.WriteLine("Checking key " + keyName);
                         var key = topLevelKey.OpenSubKey(keyName);
-                        if (((string)key.GetValue("DriverDesc")).StartsWith("TAP-Windows Adapter V9"))
+                        if (((string)key.GetValue("DriverDesc") ?? "").StartsWith("TAP-Windows Adapter V9"))
                         {
                             String instanceId = (String)key.GetValue("NetCfgInstanceId");
                             if ((String)Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\ControlSet001\Control\Network\{4D36E972-E325-11CE-BFC1-08002BE10318}\" + instanceId + @"\Connection", true).GetValue("Name") == "GalneFen OpenVPN Adapter")
@@ -332,7 +332,7 @@ namespace GarteDex
                         {
                             Console.WriteLine("Checking key " + keyName);
                             var key = topLevelKey.OpenSubKey(keyName);
-                            if (((string)key.GetValue("DriverDesc")).StartsWith("TAP-Windows Adapter V9"))
+                            if (((string)key.GetValue("DriverDesc") ?? "").StartsWith("TAP-Windows Adapter V9"))
                             {
                                 drvKey = key;
                             }
