@@ -56,7 +56,7 @@ namespace GalneFen.Tests
             string status = Path.Combine(dir, "status");
             string log = Path.Combine(dir, "openvpn.log");
             Directory.CreateDirectory(Path.GetDirectoryName(exe));
-            File.WriteAllText(exe, "#!/bin/sh\necho \"config $2\"\ntouch '" + dir + "/started'\n"
+            File.WriteAllText(exe, "#!/bin/sh\necho \"config $2\"\ncp \"$4\" '" + dir + "/auth'\ntouch '" + dir + "/started'\n"
                 + "while [ ! -f '" + dir + "/stop' ]; do sleep 0.05; done\necho stopped\n");
             Process.Start("chmod", "+x " + exe).WaitForExit();
             File.WriteAllText(log, "earlier run\r\n");
@@ -100,8 +100,10 @@ namespace GalneFen.Tests
                 Assert.StartsWith("--config \"" + config + "\" --auth-user-pass \"", lines[0]);
                 Assert.EndsWith("\" --management 127.0.0.1 3854", lines[0]);
                 Assert.Equal("config " + config, lines[1]);
+                Assert.Equal("someone\r\nsecret", File.ReadAllText(Path.Combine(dir, "auth")));
+                // The credentials file is gone once OpenVPN has exited.
                 string auth = lines[0].Split('"')[3];
-                Assert.Equal("someone\r\nsecret", File.ReadAllText(auth));
+                WaitFor(() => !File.Exists(auth));
                 Assert.Equal("earlier run\r\n", File.ReadAllText(log + ".last"));
                 Assert.Equal(OpenVPN.Status.Disconnected, ovpn.getStatus());
             }
@@ -109,6 +111,41 @@ namespace GalneFen.Tests
             {
                 management.Stop();
                 File.WriteAllText(Path.Combine(dir, "stop"), "");
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void DisconnectAfterOpenVpnFailedToStartEndsDisconnected()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "galnefen-" + Guid.NewGuid().ToString("N"));
+            string log = Path.Combine(root, "GalneFen", "openvpn.log");
+            Directory.CreateDirectory(Path.GetDirectoryName(log));
+            Environment.SetEnvironmentVariable("ProgramFiles(x86)", root);
+            try
+            {
+                OpenVPN ovpn = new OpenVPN(Path.Combine(root, "missing", "openvpn_vpnc.exe"));
+                ovpn.setup(Path.Combine(root, "galnefen.ovpn"), "someone", "secret");
+                ovpn.connect();
+                // The failed run has ended once its log is closed.
+                WaitFor(() =>
+                {
+                    try
+                    {
+                        File.Open(log, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+                        return true;
+                    }
+                    catch (IOException)
+                    {
+                        return false;
+                    }
+                });
+
+                ovpn.disconnect();
+                Assert.Equal(OpenVPN.Status.Disconnected, ovpn.getStatus());
+            }
+            finally
+            {
                 Directory.Delete(root, true);
             }
         }

@@ -38,12 +38,13 @@ namespace GalneFen.Tests
                 new Element("Traffic", 1L << 40),
                 new Element("Hostname", "vpn.example", false),
                 new Element("AccountName", "galnefen", true),
+                new Element("HubName", "Zürich", true),
                 new Element("Cert", new byte[] { 1, 0, 255 }));
             ByteBuffer bb = p.GetBuffer();
             byte[] wire = bb.buffer.Take(bb.length).ToArray();
 
             Assert.Equal(wire.Length - 4, BigEndian(wire, 0));
-            Assert.Equal(5, BigEndian(wire, 4));
+            Assert.Equal(6, BigEndian(wire, 4));
             // A name goes out with its length plus one, then only its own bytes.
             Assert.Equal(5, BigEndian(wire, 8));
             Assert.Equal("Port", Encoding.ASCII.GetString(wire, 12, 4));
@@ -52,14 +53,19 @@ namespace GalneFen.Tests
             ByteBuffer account = new Element("AccountName", "galnefen", true).ToBytes();
             Assert.Equal(9, BigEndian(account.buffer, 4 + 11 + 8));
             Assert.Equal(0, account.buffer[account.length - 1]);
+            // and goes out as UTF-8.
+            ByteBuffer hub = new Element("HubName", "Zürich", true).ToBytes();
+            Assert.Equal(8, BigEndian(hub.buffer, 4 + 7 + 8));
+            Assert.Equal(Encoding.UTF8.GetBytes("Zürich"), hub.buffer.Skip(4 + 7 + 12).Take(7).ToArray());
 
             Pack back = new Pack(wire, wire.Length);
-            Assert.Equal(new[] { "Port", "Traffic", "Hostname", "AccountName", "Cert" }, back.elements.Select(e => e.name));
+            Assert.Equal(new[] { "Port", "Traffic", "Hostname", "AccountName", "HubName", "Cert" }, back.elements.Select(e => e.name));
             Assert.Equal(443, back["Port"].values[0].intValue);
             Assert.Equal(1L << 40, back["Traffic"].values[0].int64Value);
             Assert.Equal("vpn.example", back["Hostname"].values[0].stringValue);
             Assert.Equal(Value.ValueType.UnicodeString, back["AccountName"].values[0].type);
             Assert.Equal("galnefen", back["AccountName"].values[0].stringValue);
+            Assert.Equal("Zürich", back["HubName"].values[0].stringValue);
             Assert.Equal(new byte[] { 1, 0, 255 }, back["Cert"].values[0].dataValue);
         }
 
@@ -98,9 +104,12 @@ namespace GalneFen.Tests
             using (var port = new FakeManagementPort(r => r["function_name"].HasString("Connect") ? Reply(new Element("error", 30)) : Reply()))
             {
                 Connection c = new Connection("127.0.0.1", port.Port);
-                Assert.True(c.CreateAccount("galnefen", "vpn.example", 443, "DEFAULT", "user", "pass", "VPN"));
+                Assert.True(c.CreateAccount("galnefen", "vpn.example", 992, "DEFAULT", "user", "pass", "VPN"));
                 Assert.False(c.ConnectAccount("galnefen"));
+                Assert.True(c.ChangeAccount("galnefen", "vpn.example", 5555, "DEFAULT", "user", "pass", "VPN"));
+                Assert.Equal(992, port.Requests[0]["Port"].values[0].intValue);
                 Assert.Equal("galnefen", port.Requests[1]["AccountName"].values[0].stringValue);
+                Assert.Equal(5555, port.Requests[2]["Port"].values[0].intValue);
             }
         }
 

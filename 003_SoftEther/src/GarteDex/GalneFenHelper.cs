@@ -13,9 +13,12 @@ using System.Management;
 using System.Timers;
 using System.IO.Pipes;
 using System.IO;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using Microsoft.Win32;
+using Microsoft.Win32.SafeHandles;
 
 namespace GarteDex
 {
@@ -52,6 +55,10 @@ namespace GarteDex
         private List<string> staticRouteOrigCmds = new List<string>();
 
         private string lastSid = "";
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool GetNamedPipeClientProcessId(SafePipeHandle pipe, out uint clientProcessId);
+
         public GalneFenHelper()
         {
             log4net.Config.XmlConfigurator.Configure();
@@ -113,12 +120,14 @@ namespace GarteDex
             shuttingDown = true;
             restoreRoutes();
             restoreDNS();
-            namedPipeServer.Dispose();
-            namedPipeServer = null;
+            // Wakes the pipe thread while its pipe is still there; it sees shuttingDown and leaves
+            // its loop.
             using (var pipeClient = new NamedPipeClientStream("galnefen-pipe"))
             {
                 pipeClient.Connect(100);
             }
+            namedPipeServer.Dispose();
+            namedPipeServer = null;
         }
 
         public void ProcessCheck()
@@ -189,6 +198,14 @@ namespace GarteDex
                         namedPipeServer.WaitForConnection();
                         dbg("*** GOT CONNECTION");
                         if (shuttingDown) break;
+                        // Anyone may open the pipe, but only the installed app is served.
+                        uint clientPid;
+                        if (!GetNamedPipeClientProcessId(namedPipeServer.SafePipeHandle, out clientPid)
+                            || !String.Equals(Process.GetProcessById((int)clientPid).MainModule.FileName, ProgramFilesDir() + "\\GalneFen\\galnefen.exe", StringComparison.OrdinalIgnoreCase))
+                        {
+                            dbg("M: Refused a client that is not galnefen.exe");
+                            continue;
+                        }
                         String data = ProcessSingleReceivedMessage(namedPipeServer);
                         dbg("DATA: " + data);
                         String[] args = data.Split(' ');
@@ -300,7 +317,7 @@ namespace GarteDex
                         if (((string)key.GetValue("DriverDesc") ?? "").StartsWith("TAP-Windows Adapter V9"))
                         {
                             String instanceId = (String)key.GetValue("NetCfgInstanceId");
-                            if ((String)Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\ControlSet001\Control\Network\{4D36E972-E325-11CE-BFC1-08002BE10318}\" + instanceId + @"\Connection", true).GetValue("Name") == "GalneFen OpenVPN Adapter")
+                            if ((String)Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\ControlSet001\Control\Network\{4D36E972-E325-11CE-BFC1-08002BE10318}\" + instanceId + @"\Connection", true)?.GetValue("Name") == "GalneFen OpenVPN Adapter")
                             {
                                 foundTAP = true;
                             }
@@ -346,9 +363,18 @@ namespace GarteDex
                     {
                         Console.WriteLine("FOUND DRIVER!");
                         String instanceId = (String)drvKey.GetValue("NetCfgInstanceId");
-                        var connKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\ControlSet001\Control\Network\{4D36E972-E325-11CE-BFC1-08002BE10318}\" + instanceId + @"\Connection", true);
-                        Console.WriteLine(connKey.GetValue("Name"));
-                        connKey.SetValue("Name", "GalneFen OpenVPN Adapter");
+                        Microsoft.Win32.RegistryKey connKey = null;
+                        // Windows adds the new adapter's Connection key shortly after the install.
+                        for (int i = 0; connKey == null && i < 20; i++)
+                        {
+                            connKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\ControlSet001\Control\Network\{4D36E972-E325-11CE-BFC1-08002BE10318}\" + instanceId + @"\Connection", true);
+                            if (connKey == null) Thread.Sleep(250);
+                        }
+                        if (connKey != null)
+                        {
+                            Console.WriteLine(connKey.GetValue("Name"));
+                            connKey.SetValue("Name", "GalneFen OpenVPN Adapter");
+                        }
                     }
                 }
                 else
@@ -425,7 +451,7 @@ namespace GarteDex
                 {
                     dbg("*** DNS count: " + ((string[])instance.Properties["DNSServerSearchOrder"].Value).Count());
                 }
-                if ((string)instance.Properties["Description"].Value != "VPN Client Adapter - VPN" || ((string)instance.Properties["Description"].Value).StartsWith("TAP-Windows Adapter V9"))
+                if ((string)instance.Properties["Description"].Value != "VPN Client Adapter - VPN" && !((string)instance.Properties["Description"].Value).StartsWith("TAP-Windows Adapter V9"))
                 {
                     if (instance["DNSServerSearchOrder"]!=null && ((string[])instance.Properties["DNSServerSearchOrder"].Value).Count() > 0)
                     {
@@ -634,6 +660,7 @@ namespace GarteDex
                 i++;
             }
         }
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void ReClearRoutes()
         {
             foreach (String c in staticRouteOrigCmds)
@@ -642,6 +669,7 @@ namespace GarteDex
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void restoreRoutes()
         {
             EventLog.WriteEntry("Restore routes 2");
@@ -713,6 +741,7 @@ namespace GarteDex
             File.Delete(ProgramFilesDir() + "\\GalneFen\\route.rem");
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void addRouteForIP(string ip)
         {
             log.Debug("addRouteForIP(" + ip + ")");
@@ -746,7 +775,7 @@ namespace GarteDex
                         {
                             routeq = " " + routeq;
                         }
-                        if (!ip.StartsWith("64:ff9b::"))
+                        if (!ip.Contains(":"))
                         {
                             if (routeq.Contains(".") || routeq == "")
                             {
@@ -757,7 +786,7 @@ namespace GarteDex
                         }
                         if (routeq.Contains(":") || routeq == "")
                         {
-                            if (ip.StartsWith("64:ff9b::"))
+                            if (ip.Contains(":"))
                             {
                                 execOutput("netsh", String.Format("int ipv6 add route {0}/128 {1}{2} metric={3}", ip, ifIndex, routeq, metric));
                                 staticRouteOrigCmds.Add(String.Format("int ipv6 add route {0}/128 {1}{2} metric={3}", ip, ifIndex, routeq, metric));
@@ -778,6 +807,7 @@ namespace GarteDex
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void clearRoutes(bool openvpn)
         {
             log.Debug("clearRoutes()");
@@ -914,19 +944,21 @@ namespace GarteDex
 
         private string execOutput(string cmd, string args)
         {
-            Process p = new Process();
-            p.StartInfo.UseShellExecute = false;
-            p.StartInfo.RedirectStandardOutput = true;
-            p.StartInfo.FileName = cmd;
-            p.StartInfo.Arguments = args;
-            p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            p.StartInfo.CreateNoWindow = true;
-            p.StartInfo.UseShellExecute = false;
-            p.Start();
+            using (Process p = new Process())
+            {
+                p.StartInfo.UseShellExecute = false;
+                p.StartInfo.RedirectStandardOutput = true;
+                p.StartInfo.FileName = cmd;
+                p.StartInfo.Arguments = args;
+                p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                p.StartInfo.CreateNoWindow = true;
+                p.StartInfo.UseShellExecute = false;
+                p.Start();
 
-            string output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return output;
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output;
+            }
         }
 
 

@@ -11,7 +11,10 @@ namespace GarteDex
     {
         static RegistryKey key(bool writable = false)
         {
-            return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default).OpenSubKey(@"SOFTWARE\GarteDex", writable);
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
+            {
+                return baseKey.OpenSubKey(@"SOFTWARE\GarteDex", writable);
+            }
         }
         /// <summary>
         /// SetValue stores a bool as the string "True" or "False", hence the string compare. A
@@ -19,7 +22,11 @@ namespace GarteDex
         /// </summary>
         public static bool getBool(string key)
         {
-            Object ret = HelperSettings.key().GetValue(key);
+            Object ret;
+            using (RegistryKey k = HelperSettings.key())
+            {
+                ret = k.GetValue(key);
+            }
             if (ret == null || (string)ret != "True")
             {
                 return false;
@@ -28,12 +35,18 @@ namespace GarteDex
         }
         public static void setBool(string key, bool v)
         {
-            HelperSettings.key(true).SetValue(key, v);
+            using (RegistryKey k = HelperSettings.key(true))
+            {
+                k.SetValue(key, v);
+            }
         }
 
         public static void setString(string key, string v)
         {
-            HelperSettings.key(true).SetValue(key, v);
+            using (RegistryKey k = HelperSettings.key(true))
+            {
+                k.SetValue(key, v);
+            }
         }
 
     }

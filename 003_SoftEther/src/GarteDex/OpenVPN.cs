@@ -35,8 +35,8 @@ namespace GarteDex
         int connectedAt;
 
         /// <summary>
-        /// True from just before the process starts until it has exited. disconnect() uses it to
-        /// choose between aborting the thread and signalling the process.
+        /// True from just before the process starts until it has exited or failed to start.
+        /// disconnect() uses it to choose between aborting the thread and signalling the process.
         /// </summary>
         bool processStarted;
 
@@ -85,11 +85,14 @@ namespace GarteDex
 
         /// <summary>
         /// Thread body: rotates the log, starts openvpn, and blocks until it exits. Exceptions are
-        /// only logged, so the status may stay at Connecting.
+        /// only logged, so the status may stay at Connecting. The log is closed and the credentials
+        /// file deleted either way.
         /// </summary>
         public void processProc()
         {
             dbg("ProcessProc() started");
+            string authPath = this.authPath;
+            FileStream vpnlog = null;
 
             try {
 
@@ -105,7 +108,7 @@ namespace GarteDex
 					File.Move(ProgramFilesDir() + "\\GalneFen\\openvpn.log", ProgramFilesDir() + "\\GalneFen\\openvpn.log.last");
 				}
 
-				FileStream vpnlog = File.Open(ProgramFilesDir() + "\\GalneFen\\openvpn.log", FileMode.Create);
+				vpnlog = File.Open(ProgramFilesDir() + "\\GalneFen\\openvpn.log", FileMode.Create);
 
 				ProcessStartInfo startInfo = new ProcessStartInfo();
                 startInfo.CreateNoWindow = true;
@@ -166,13 +169,22 @@ namespace GarteDex
 
                 dbg("ProcessProc(): Setting status as Disconnected");
                 setStatus(Status.Disconnected);
-                vpnlog.Close();
-
-                processStarted = false;
 
 			} catch (Exception e)
             {
                 dbg("ProcessProc(): Exception: " + e.Message + " " + e.StackTrace);
+            }
+            finally
+            {
+                if (vpnlog != null)
+                {
+                    vpnlog.Close();
+                }
+                processStarted = false;
+                if (authPath != null)
+                {
+                    File.Delete(authPath);
+                }
             }
 
             dbg("ProcessProc() finished");
@@ -202,25 +214,27 @@ namespace GarteDex
         /// </summary>
         string execOutput(string cmd, string args)
         {
-            System.Diagnostics.Process pProcess = new System.Diagnostics.Process();
+            using (System.Diagnostics.Process pProcess = new System.Diagnostics.Process())
+            {
+                pProcess.StartInfo.UseShellExecute = false;
+                pProcess.StartInfo.RedirectStandardOutput = true;
+                pProcess.StartInfo.FileName = cmd;
+                pProcess.StartInfo.Arguments = args;
+                pProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                pProcess.StartInfo.CreateNoWindow = true;
+                pProcess.StartInfo.UseShellExecute = false;
+                pProcess.Start();
 
-            pProcess.StartInfo.UseShellExecute = false;
-            pProcess.StartInfo.RedirectStandardOutput = true;
-            pProcess.StartInfo.FileName = cmd;
-            pProcess.StartInfo.Arguments = args;
-            pProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            pProcess.StartInfo.CreateNoWindow = true;
-            pProcess.StartInfo.UseShellExecute = false;
-            pProcess.Start();
-
-            string myString = pProcess.StandardOutput.ReadToEnd();
-            pProcess.WaitForExit();
-            return myString;
+                string myString = pProcess.StandardOutput.ReadToEnd();
+                pProcess.WaitForExit();
+                return myString;
+            }
         }
 
         /// <summary>
-        /// Writes the username and password on two lines to a new temp file for --auth-user-pass.
-        /// Quotes are removed from configPath because the command line wraps it in quotes.
+        /// Writes the username and password on two lines to a new temp file for --auth-user-pass,
+        /// which processProc deletes once openvpn has exited. Quotes are removed from configPath
+        /// because the command line wraps it in quotes.
         /// </summary>
         public void setup(string configPath, string username, string password)
         {
@@ -266,22 +280,24 @@ namespace GarteDex
 
             try
             {
-                TcpClient tcpClient = new TcpClient("127.0.0.1", 3854);
-                NetworkStream ns = tcpClient.GetStream();
-                byte[] data = Encoding.ASCII.GetBytes("\n" + "signal SIGTERM" + "\n");
+                using (TcpClient tcpClient = new TcpClient("127.0.0.1", 3854))
+                {
+                    NetworkStream ns = tcpClient.GetStream();
+                    byte[] data = Encoding.ASCII.GetBytes("\n" + "signal SIGTERM" + "\n");
 
 
-                // Sends "signal SIGTERM" to the management interface and waits for one reply,
-                // whose content is not used. Any failure falls back to killing the process.
-                ns.Write(data, 0, data.Length);
+                    // Sends "signal SIGTERM" to the management interface and waits for one reply,
+                    // whose content is not used. Any failure falls back to killing the process.
+                    ns.Write(data, 0, data.Length);
 
-                string responseData = String.Empty;
+                    string responseData = String.Empty;
 
-                // Receive the TcpServer.response.
-                int bytes = ns.Read(data, 0, data.Length);
+                    // Receive the TcpServer.response.
+                    int bytes = ns.Read(data, 0, data.Length);
 
-                ns.Close();
-                tcpClient.Close();
+                    ns.Close();
+                    tcpClient.Close();
+                }
             }
             catch (Exception)
             {

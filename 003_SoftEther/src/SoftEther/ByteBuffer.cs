@@ -42,13 +42,13 @@ namespace SoftEther
             return ret;
         }
         /// <summary>
-        /// Reads a 4-byte big-endian length, then decodes that many bytes with the system default
-        /// code page. extra drops the one byte counted for a terminator.
+        /// Reads a 4-byte big-endian length, then decodes that many bytes as UTF-8, which also
+        /// reads plain ASCII strings. extra drops the one byte counted for a terminator.
         /// </summary>
         public string ReadString(bool extra = false)
         {
             int l = IPAddress.HostToNetworkOrder(BitConverter.ToInt32(Read(4), 0));
-            return Encoding.Default.GetString(Read(l - (extra ? 1 : 0)));
+            return Encoding.UTF8.GetString(Read(l - (extra ? 1 : 0)));
         }
     }
 

@@ -47,10 +47,15 @@ namespace SoftEther
             }, 0, 24);
 
             byte[] tmp = new byte[4];
-            // The reply is a 4-byte big-endian status. Only 0 sets loggedIn; any other value
-            // leaves it false without throwing.
-            stream.Read(tmp, 0, 4);
-            if (IPAddress.HostToNetworkOrder(BitConverter.ToInt32(tmp, 0)) == 0)
+            // The reply is a 4-byte big-endian status, read until all four bytes are in. Only 0
+            // sets loggedIn; any other value, or a peer that closes first, leaves it false
+            // without throwing.
+            int got = 0, n;
+            while (got < 4 && (n = stream.Read(tmp, got, 4 - got)) > 0)
+            {
+                got += n;
+            }
+            if (got == 4 && IPAddress.HostToNetworkOrder(BitConverter.ToInt32(tmp, 0)) == 0)
             {
                 loggedIn = true;
             }
@@ -73,9 +78,15 @@ namespace SoftEther
                 }
                 stream.Write(p.GetBuffer().buffer, 0, p.GetBuffer().length);
                 byte[] tmp = new byte[4];
-                int sz = stream.Read(tmp, 0, 4);
-                // A zero-byte read means the peer closed the connection.
-                if (sz == 0)
+                // The prefix may arrive split across reads, so it is read until all four bytes
+                // are in.
+                int sz = 0, n;
+                while (sz < 4 && (n = stream.Read(tmp, sz, 4 - sz)) > 0)
+                {
+                    sz += n;
+                }
+                // A zero-byte read before that means the peer closed the connection.
+                if (sz < 4)
                 {
                     throw new SocketException();
                 }
@@ -130,7 +141,7 @@ namespace SoftEther
                 p.AddElement(new Element("HideNicInfoWindow", 1));
                 p.AddElement(new Element("HideStatusWindow", 1));
                 p.AddElement(new Element("Hostname", hostname, false));
-                p.AddElement(new Element("Port", 443));
+                p.AddElement(new Element("Port", port));
                 p.AddElement(new Element("HubName", hubname, false));
                 p.AddElement(new Element("MaxConnection", 1));
                 p.AddElement(new Element("NumRetry", -1));
@@ -163,7 +174,7 @@ namespace SoftEther
                 p.AddElement(new Element("HideNicInfoWindow", 1));
                 p.AddElement(new Element("HideStatusWindow", 1));
                 p.AddElement(new Element("Hostname", hostname, false));
-                p.AddElement(new Element("Port", 443));
+                p.AddElement(new Element("Port", port));
                 p.AddElement(new Element("HubName", hubname, false));
                 p.AddElement(new Element("MaxConnection", 1));
                 p.AddElement(new Element("NumRetry", -1));

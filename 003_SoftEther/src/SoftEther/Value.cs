@@ -60,7 +60,7 @@ namespace SoftEther
             } else if (type == ValueType.Data) {
                 return dataValue.Length + 4;
             } else if (type == ValueType.UnicodeString) {
-                return stringValue.Length + 5;
+                return Encoding.UTF8.GetByteCount(stringValue) + 5;
             } else if (type == ValueType.Int64)
             {
                 return 8;
@@ -115,10 +115,12 @@ namespace SoftEther
                 return ret;
             } else if (type == ValueType.UnicodeString)
             {
-                ByteBuffer ret = new ByteBuffer(stringValue.Length + 5);
-                // Unicode strings get a trailing null that is counted in the length prefix.
-                ret.Add(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(stringValue.Length + 1)), 4);
-                ret.Add(Encoding.ASCII.GetBytes(stringValue + "\0"), (stringValue.Length + 1));
+                // Unicode strings go out as UTF-8 with a trailing null that is counted in the
+                // length prefix.
+                byte[] utf8 = Encoding.UTF8.GetBytes(stringValue + "\0");
+                ByteBuffer ret = new ByteBuffer(utf8.Length + 4);
+                ret.Add(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(utf8.Length)), 4);
+                ret.Add(utf8, utf8.Length);
                 return ret;
             } else if (type == ValueType.Int64)
             {
