@@ -26,6 +26,10 @@ namespace GalneFen.Tests
         /// When above 0, each reply goes out in pieces of this many bytes after the length prefix.
         /// </summary>
         public int PieceSize;
+        /// <summary>
+        /// When above 0, only this many bytes of the reply go out before the connection closes.
+        /// </summary>
+        public int CutAfter;
 
         public FakeManagementPort(Func<Pack, Pack> reply, int status = 0)
         {
@@ -66,6 +70,11 @@ namespace GalneFen.Tests
                     Pack answer = reply(request);
                     if (answer == null)
                     {
+                        return;
+                    }
+                    if (CutAfter > 0)
+                    {
+                        stream.Write(answer.GetBuffer().buffer, 0, CutAfter);
                         return;
                     }
                     Send(stream, answer.GetBuffer().buffer, answer.GetBuffer().length);

@@ -1,6 +1,9 @@
 extern alias GarteDex;
 extern alias NorvoTec;
 
+using System;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using NorvoTec::SoftEther;
 using Xunit;
 using Reply = GarteDex::SoftEther.Pack;
@@ -43,6 +46,32 @@ namespace GalneFen.Tests
                 Assert.Equal("VPN", vlan["DeviceName"].values[0].stringValue);
                 Assert.True(port.Requests[1]["function_name"].HasString("CreateVlan"));
                 Assert.True(port.Requests[1]["DeviceName"].HasString("VPN"));
+            }
+        }
+
+        [Fact]
+        public void AccountGoesOutWithItsUnicodeNameAndPort()
+        {
+            using (var port = new FakeManagementPort(r => new Reply()))
+            {
+                Connection conn = new Connection("127.0.0.1", port.Port);
+                Assert.True(conn.CreateAccount("Zürich", "vpn.example", 992, "DEFAULT", "user", "pass", "VPN"));
+
+                Assert.Equal("Zürich", port.Requests[0]["AccountName"].values[0].stringValue);
+                Assert.Equal(992, port.Requests[0]["Port"].values[0].intValue);
+            }
+        }
+
+        [Fact]
+        public void ReplyCutShortGivesSocketException()
+        {
+            using (var port = new FakeManagementPort(r => new Reply()))
+            {
+                port.CutAfter = 6;
+                Connection conn = new Connection("127.0.0.1", port.Port);
+                Task call = Task.Run(() => conn.CreateAdapter("VPN"));
+                AggregateException e = Assert.Throws<AggregateException>(() => call.Wait(5000));
+                Assert.IsType<SocketException>(e.InnerException);
             }
         }
     }

@@ -65,10 +65,11 @@ namespace NorvoTec
 
         /// <summary>
         /// Setup runs on its own thread so the blocking process, socket and registry calls stay off
-        /// the UI thread.
+        /// the UI thread. It starts on the first activation only.
         /// </summary>
         private void Window_Activated(object sender, EventArgs e)
         {
+            Activated -= Window_Activated;
             setupThread = new Thread(SetupProc);
             setupThread.Start();
             pollTimer = new System.Timers.Timer(1000);
@@ -103,10 +104,23 @@ namespace NorvoTec
             uiHelperProcess.StartInfo.Arguments = "/uihelp";
             dbg("About to start");
             uiHelperProcess.Start();
+            // Its output is drained so the helper never blocks on a full pipe.
+            uiHelperProcess.BeginOutputReadLine();
+            uiHelperProcess.BeginErrorReadLine();
             dbg("Started");
-            // Connects at once, so the helper started above must already accept on this port;
-            // otherwise the constructor rethrows the SocketException.
-            conn = new SoftEther.Connection("127.0.0.1", 9930);
+            // The helper started above may not accept on this port yet, so the connection is
+            // retried once a second until it does.
+            while (conn == null)
+            {
+                try
+                {
+                    conn = new SoftEther.Connection("127.0.0.1", 9930);
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(1000);
+                }
+            }
             if (conn == null)
             {
                 MessageBox.Show("No conn");
@@ -149,7 +163,7 @@ namespace NorvoTec
                             // NetCfgInstanceId links the class entry to its connection key, where
                             // Name holds the adapter's display name.
                             RegistryKey rk3 = Registry.LocalMachine.OpenSubKey("SYSTEM\\ControlSet001\\Control\\Network\\{4D36E972-E325-11CE-BFC1-08002BE10318}\\" + cfgID + "\\Connection", true);
-                            if ((String)rk3.GetValue("Name") == "GalneFen OpenVPN Adapter")
+                            if (rk3 != null && (String)rk3.GetValue("Name") == "GalneFen OpenVPN Adapter")
                             {
                                 have_openvpn_driver = true;
                             }
@@ -198,11 +212,20 @@ namespace NorvoTec
                     {
                         Console.WriteLine("FOUND DRIVER!");
                         String cfgID = (String)rk2_net_adapter.GetValue("NetCfgInstanceId");
-                        RegistryKey rk3 = Registry.LocalMachine.OpenSubKey("SYSTEM\\ControlSet001\\Control\\Network\\{4D36E972-E325-11CE-BFC1-08002BE10318}\\" + cfgID + "\\Connection", true);
-                        Console.WriteLine(rk3.GetValue("Name"));
-                        // The check above looks for this exact name, so after the rename a later
-                        // run treats the driver as present and skips the install.
-                        rk3.SetValue("Name", "GalneFen OpenVPN Adapter");
+                        RegistryKey rk3 = null;
+                        // Windows adds the new adapter's Connection key shortly after the install.
+                        for (int i = 0; rk3 == null && i < 20; i++)
+                        {
+                            rk3 = Registry.LocalMachine.OpenSubKey("SYSTEM\\ControlSet001\\Control\\Network\\{4D36E972-E325-11CE-BFC1-08002BE10318}\\" + cfgID + "\\Connection", true);
+                            if (rk3 == null) Thread.Sleep(250);
+                        }
+                        if (rk3 != null)
+                        {
+                            Console.WriteLine(rk3.GetValue("Name"));
+                            // The check above looks for this exact name, so after the rename a later
+                            // run treats the driver as present and skips the install.
+                            rk3.SetValue("Name", "GalneFen OpenVPN Adapter");
+                        }
                     }
                 }
                 else
@@ -219,17 +242,19 @@ namespace NorvoTec
         /// </summary>
         String execOutput(String cmd, String args)
         {
-            Process p = new Process();
-            p.StartInfo.UseShellExecute = false;
-            p.StartInfo.RedirectStandardOutput = true;
-            p.StartInfo.FileName = cmd;
-            p.StartInfo.Arguments = args;
-            p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            p.StartInfo.CreateNoWindow = true;
-            p.Start();
-            string output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return output;
+            using (Process p = new Process())
+            {
+                p.StartInfo.UseShellExecute = false;
+                p.StartInfo.RedirectStandardOutput = true;
+                p.StartInfo.FileName = cmd;
+                p.StartInfo.Arguments = args;
+                p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                p.StartInfo.CreateNoWindow = true;
+                p.Start();
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output;
+            }
         }
     }
 }

@@ -42,11 +42,15 @@ namespace SoftEther
             stream.Write(new byte[] { 0, 0, 0, 1, 249, 108, 234, 25, 138, 209, 221, 86,
                 23, 172, 8, 74, 61, 146, 198, 16, 119, 8, 192, 239 }, 0, 24);
             byte[] buffer = new byte[4];
-            stream.Read(buffer, 0, 4);
+            int got = 0, n;
+            while (got < 4 && (n = stream.Read(buffer, got, 4 - got)) > 0)
+            {
+                got += n;
+            }
 
             // HostToNetworkOrder also turns a big-endian field into host order, since the byte
             // swap is its own inverse. Status 0 sets loggedIn, but SendPack never checks the flag.
-            if(IPAddress.HostToNetworkOrder(BitConverter.ToInt32(buffer,0)) == 0)
+            if(got == 4 && IPAddress.HostToNetworkOrder(BitConverter.ToInt32(buffer,0)) == 0)
             {
                 loggedIn = true;
             }
@@ -62,10 +66,16 @@ namespace SoftEther
                 stream.Write(p.GetBuffer().buffer, 0, p.GetBuffer().length);
 
                 byte[] buffer = new byte[4];
-                int total = stream.Read(buffer, 0, 4);
-                // Zero bytes means the peer closed the stream. It is raised as a SocketException
-                // so the callers' handlers see it.
-                if(total == 0)
+                // The prefix may arrive split across reads, so it is read until all four bytes are
+                // in.
+                int total = 0, n;
+                while (total < 4 && (n = stream.Read(buffer, total, 4 - total)) > 0)
+                {
+                    total += n;
+                }
+                // A zero-byte read before that means the peer closed the stream. It is raised as a
+                // SocketException so the callers' handlers see it.
+                if(total < 4)
                 {
                     throw new SocketException();
                 }
@@ -87,6 +97,11 @@ namespace SoftEther
                     // received are appended, so short reads are joined in order until length bytes
                     // are in.
                     total = stream.Read(replyBuffer, 0, length - pos);
+                    // A zero-byte read means the peer closed before the whole reply arrived.
+                    if (total == 0)
+                    {
+                        throw new SocketException();
+                    }
                     pos += total;
                     Console.WriteLine("ADDING BYTES: " + total);
                     bb.Add(replyBuffer, total);
@@ -98,7 +113,7 @@ namespace SoftEther
 
         /// <summary>
         /// An empty reply counts as success. AccountName goes out as a Unicode string, so lookups
-        /// must use the same type. The port argument is not sent; 443 always is.
+        /// must use the same type.
         /// </summary>
         public bool CreateAccount(String name, String hostname, int port, String hubname, String username, String password, String adaptername)
         {
@@ -114,7 +129,7 @@ namespace SoftEther
                 p.AddElement(new Element("HideNicInfoWindow", 1));
                 p.AddElement(new Element("HideStatusWindow", 1));
                 p.AddElement(new Element("Hostname", hostname));
-                p.AddElement(new Element("Port", 443));
+                p.AddElement(new Element("Port", port));
                 p.AddElement(new Element("HubName", hubname));
                 p.AddElement(new Element("MaxConnection", 1));
                 p.AddElement(new Element("NumRetry", -1));
@@ -132,7 +147,7 @@ namespace SoftEther
         }
 
         /// <summary>
-        /// Sends the same fields as CreateAccount under SetAccount, with the same fixed port.
+        /// Sends the same fields as CreateAccount under SetAccount.
         /// </summary>
         public bool ChangeAccount(String name, String hostname, int port, String hubname, String username, String password, String adaptername)
         {
@@ -148,7 +163,7 @@ namespace SoftEther
                 p.AddElement(new Element("HideNicInfoWindow", 1));
                 p.AddElement(new Element("HideStatusWindow", 1));
                 p.AddElement(new Element("Hostname", hostname));
-                p.AddElement(new Element("Port", 443));
+                p.AddElement(new Element("Port", port));
                 p.AddElement(new Element("HubName", hubname));
                 p.AddElement(new Element("MaxConnection", 1));
                 p.AddElement(new Element("NumRetry", -1));

@@ -341,7 +341,7 @@ namespace SoftEther
             }
             else if (type == ValueType.UnicodeString)
             {
-                return this.stringValue.Length + 5;
+                return Encoding.UTF8.GetByteCount(this.stringValue) + 5;
             }
             else if (type == ValueType.Int64)
             {
@@ -401,11 +401,12 @@ namespace SoftEther
             }
             else if (type == ValueType.UnicodeString)
             {
-                // Sent as ASCII with a trailing NUL that the length includes: "abc" goes out as 4,
+                // Sent as UTF-8 with a trailing NUL that the length includes: "abc" goes out as 4,
                 // then a, b, c, 0.
-                ByteBuffer b = new ByteBuffer(this.stringValue.Length + 5);
-                b.Add(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(stringValue.Length + 1)), 4);
-                b.Add(Encoding.ASCII.GetBytes(stringValue + "\0"), stringValue.Length + 1);
+                byte[] utf8 = Encoding.UTF8.GetBytes(stringValue + "\0");
+                ByteBuffer b = new ByteBuffer(utf8.Length + 4);
+                b.Add(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(utf8.Length)), 4);
+                b.Add(utf8, utf8.Length);
                 return b;
             }
             else if (type == ValueType.Int64)
@@ -456,10 +457,10 @@ namespace SoftEther
         public String ReadString(bool extra = false)
         {
             int len = IPAddress.HostToNetworkOrder(BitConverter.ToInt32(Read(4), 0));
-            // Decodes with the system ANSI code page, while values are written as ASCII. With
+            // Decodes as UTF-8, which also reads the ASCII that plain strings are written in. With
             // extra set, one byte less than the stated length is read, matching how element names
             // are written.
-            return Encoding.Default.GetString(Read(len - (extra == true ? 1 : 0)));
+            return Encoding.UTF8.GetString(Read(len - (extra == true ? 1 : 0)));
         }
     }
 }
