@@ -70,6 +70,9 @@ namespace GalneFen.Tests
                 Assert.Equal(1, set["NoRoutingTracking"].values[0].intValue);
                 Assert.Equal(0, set["NoUdpAcceleration"].values[0].intValue);
                 Assert.True(port.Requests[1]["function_name"].HasString("Connect"));
+
+                Assert.True(conn.CreateAccount("galnefen", "vpn.example", 992, "DEFAULT", "someone", "secret", "VPN", true));
+                Assert.Equal(992, port.Requests[3]["Port"].values[0].intValue);
             }
         }
     }

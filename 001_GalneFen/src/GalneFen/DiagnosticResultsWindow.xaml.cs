@@ -40,7 +40,7 @@ namespace GalneFen
                 "\"type\":\"diagnostics\"," +
                 "\"language\":" + JsonConvert.ToString(Thread.CurrentThread.CurrentUICulture.Name.Split('-')[0]) + "," +
                 "\"data\":" + JsonConvert.ToString(txtResults.Text) + "}";
-            client.UploadDataAsync(uri, "POST", System.Text.Encoding.Unicode.GetBytes(postStr));
+            client.UploadDataAsync(uri, "POST", System.Text.Encoding.UTF8.GetBytes(postStr));
             client.UploadDataCompleted += Client_UploadDataCompleted;
         }
 

@@ -52,63 +52,70 @@ namespace GalneFen
                     this.dlgSave.Filter = "Text Files|*.txt";
 
                     // Gates only the SoftEther queries. The general, network and log sections run
-                    // either way.
+                    // either way, even when the SoftEther queries throw.
                     bool softether_fail = false;
 
                     try
                     {
-                        //Tell SoftEther to show its UI so we can call the API later
-                        Process etherProc = new Process();
-                        etherProc.StartInfo.UseShellExecute = false;
-                        etherProc.StartInfo.RedirectStandardOutput = true;
-                        etherProc.StartInfo.RedirectStandardError = true;
-                        etherProc.StartInfo.FileName = ProgramFilesDir() + "\\GalneFen\\vpnclient_x64.exe";
-                        etherProc.StartInfo.Arguments = "/uihelp";
-                        etherProc.Start();
-
-                        this.addToLog("*** SOFTETHER INFORMATION:");
-                        // Connects to the local client on port 9930 right after starting the
-                        // process, without waiting for it.
-                        SoftEther.Connection etherConn = new SoftEther.Connection("127.0.0.1", 9930);
-
-                        if (etherConn == null)
+                        try
                         {
-                            this.addToLog("--- ERROR: Could not create connection to SoftEther");
-                            softether_fail = true;
-                        }
+                            //Tell SoftEther to show its UI so we can call the API later
+                            Process etherProc = new Process();
+                            etherProc.StartInfo.UseShellExecute = false;
+                            etherProc.StartInfo.RedirectStandardOutput = true;
+                            etherProc.StartInfo.RedirectStandardError = true;
+                            etherProc.StartInfo.FileName = ProgramFilesDir() + "\\GalneFen\\vpnclient_x64.exe";
+                            etherProc.StartInfo.Arguments = "/uihelp";
+                            etherProc.Start();
 
-                        if (etherConn.client == null)
+                            this.addToLog("*** SOFTETHER INFORMATION:");
+                            // Connects to the local client on port 9930 right after starting the
+                            // process, without waiting for it.
+                            SoftEther.Connection etherConn = new SoftEther.Connection("127.0.0.1", 9930);
+
+                            if (etherConn == null)
+                            {
+                                this.addToLog("--- ERROR: Could not create connection to SoftEther");
+                                softether_fail = true;
+                            }
+
+                            if (etherConn.client == null)
+                            {
+                                this.addToLog("--- ERROR: No connection created");
+                                softether_fail = true;
+                            }
+
+                            if (!softether_fail) {
+                                // A null pack is logged as an absent device or account rather than
+                                // treated as an error.
+                                SoftEther.Pack pack = etherConn.GetObject("Vlan", "DeviceName", new SoftEther.Value("VPN", false));
+                                if (pack == null)
+                                {
+                                    this.addToLog("--- No Device");
+                                }
+                                else
+                                {
+                                    this.addToLog("=== DEVICE:");
+                                    this.addToLog(pack.ToString());
+                                }
+
+                                pack = etherConn.GetObject("Account", "AccountName", new SoftEther.Value("galnefen", true));
+                                if (pack == null)
+                                {
+                                    this.addToLog("--- No Account");
+
+                                    DateTime dt = DateTime.Now;
+                                }
+                                else
+                                {
+                                    this.addToLog("=== ACCOUNT:");
+                                    this.addToLog(pack.ToString());
+                                }
+                            }
+                        }
+                        catch (Exception ex)
                         {
-                            this.addToLog("--- ERROR: No connection created");
-                            softether_fail = true;
-                        }
-
-                        if (!softether_fail) {
-                            // A null pack is logged as an absent device or account rather than
-                            // treated as an error.
-                            SoftEther.Pack pack = etherConn.GetObject("Vlan", "DeviceName", new SoftEther.Value("VPN", false));
-                            if (pack == null)
-                            {
-                                this.addToLog("--- No Device");
-                            }
-                            else
-                            {
-                                this.addToLog("=== DEVICE:");
-                                this.addToLog(pack.ToString());
-                            }
-
-                            pack = etherConn.GetObject("Account", "AccountName", new SoftEther.Value("galnefen", true));
-                            if (pack == null)
-                            {
-                                this.addToLog("--- No Account");
-
-                                DateTime dt = DateTime.Now;
-                            }
-                            else
-                            {
-                                this.addToLog("=== ACCOUNT:");
-                                this.addToLog(pack.ToString());
-                            }
+                            this.addToLog("--- ERROR: " + ex.Message);
                         }
 
                         setStatus(1, "Gathering information...");
@@ -213,11 +220,6 @@ namespace GalneFen
                         }
 
                         setStatus(5, "Restoring all routes and DNS...");
-
-                        // This sits inside the same try, so routes and DNS are restored only if no
-                        // earlier step threw.
-                        wnd.doCmd("restore_routes");
-                        wnd.doCmd("restore_dns");
                    }
                    catch (Exception ex)
                    {
@@ -226,6 +228,12 @@ namespace GalneFen
                        this.addToLog("--- EXCEPTION: ---");
                        this.addToLog(ex.Message);
                        this.addToLog(ex.StackTrace);
+                   }
+                   finally
+                   {
+                       // Routes and DNS are restored even when a step threw or Cancel aborted.
+                       wnd.doCmd("restore_routes");
+                       wnd.doCmd("restore_dns");
                    }
 
 
@@ -288,23 +296,25 @@ namespace GalneFen
         private string execOutput(string cmd)
         {
             string[] parts = cmd.Split(new[] { ' ' }, 2);
-            Process p = new Process();
-            p.StartInfo.UseShellExecute = true;
-            p.StartInfo.RedirectStandardOutput = true;
-            p.StartInfo.FileName = parts[0];
-            p.StartInfo.Arguments = parts[1];
-            p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            p.StartInfo.CreateNoWindow = true;
-            // This later assignment is the one in effect, and output redirection requires it to be
-            // false.
-            p.StartInfo.UseShellExecute = false;
+            using (Process p = new Process())
+            {
+                p.StartInfo.UseShellExecute = true;
+                p.StartInfo.RedirectStandardOutput = true;
+                p.StartInfo.FileName = parts[0];
+                p.StartInfo.Arguments = parts[1];
+                p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                p.StartInfo.CreateNoWindow = true;
+                // This later assignment is the one in effect, and output redirection requires it to
+                // be false.
+                p.StartInfo.UseShellExecute = false;
 
-            p.Start();
-            // Output is read fully before WaitForExit, so a full pipe cannot stall the child.
-            // Stderr is not captured.
-            string s = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return s;
+                p.Start();
+                // Output is read fully before WaitForExit, so a full pipe cannot stall the child.
+                // Stderr is not captured.
+                string s = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return s;
+            }
         }
 
         /// <summary>
@@ -327,7 +337,7 @@ namespace GalneFen
 
         private void btnCancel_Click(object sender, RoutedEventArgs e)
         {
-            // Aborting before step 5 leaves routes and DNS unrestored.
+            // The abort still runs the worker's restore of routes and DNS.
             thread.Abort();
             Close();
         }

@@ -52,7 +52,8 @@ namespace GalneFen
 
         private void PingTimer_Tick(object sender, EventArgs e)
         {
-            this.PingTask();
+            // The ping blocks, so it runs on the thread pool and leaves the dispatcher free.
+            Task.Run(() => PingTask());
         }
 
         /// <summary>

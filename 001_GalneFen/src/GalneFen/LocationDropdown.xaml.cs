@@ -79,6 +79,7 @@ namespace GalneFen
                 {
                     baseKey.SetValue("lastConnectedIcon", (string)icon);
                 }
+                baseKey.Close();
             }
         }
     }

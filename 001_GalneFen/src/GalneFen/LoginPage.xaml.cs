@@ -49,7 +49,7 @@ namespace GalneFen
                 // JsonConvert.ToString quotes and escapes each value, so input cannot alter the
                 // JSON structure. The password goes in the "token" field. Language keeps the
                 // culture's first part, e.g. "en-US" becomes "en".
-                wc.UploadDataAsync(new Uri("https://api.login-service.example/api/session/login"), "POST", Encoding.ASCII.GetBytes("{\"username\":" + Newtonsoft.Json.JsonConvert.ToString(txtUsername.Text) + ",\"token\":" + Newtonsoft.Json.JsonConvert.ToString(txtPassword.Password) + ",\"devicename\":" + Newtonsoft.Json.JsonConvert.ToString(mainWindow.uniqueId ) + ", \"friendlyname\":" + Newtonsoft.Json.JsonConvert.ToString("Windows Device " + Environment.MachineName) + ", \"language\":" + Newtonsoft.Json.JsonConvert.ToString(System.Threading.Thread.CurrentThread.CurrentUICulture.Name.Split('-')[0]) + "}"));
+                wc.UploadDataAsync(new Uri("https://api.login-service.example/api/session/login"), "POST", Encoding.UTF8.GetBytes("{\"username\":" + Newtonsoft.Json.JsonConvert.ToString(txtUsername.Text) + ",\"token\":" + Newtonsoft.Json.JsonConvert.ToString(txtPassword.Password) + ",\"devicename\":" + Newtonsoft.Json.JsonConvert.ToString(mainWindow.uniqueId ) + ", \"friendlyname\":" + Newtonsoft.Json.JsonConvert.ToString("Windows Device " + Environment.MachineName) + ", \"language\":" + Newtonsoft.Json.JsonConvert.ToString(System.Threading.Thread.CurrentThread.CurrentUICulture.Name.Split('-')[0]) + "}"));
                 wc.UploadDataCompleted += SignInCompleted;
             }
         }
@@ -84,8 +84,17 @@ namespace GalneFen
                     {
                         using (var stream = error.GetResponseStream())
                         {
-                            dynamic obj = Newtonsoft.Json.JsonConvert.DeserializeObject(new System.IO.StreamReader(stream).ReadToEnd());
-                            ShowError((string)obj.reason);
+                            // A body that is not JSON with a reason, e.g. an HTML error page, shows
+                            // the generic error.
+                            try
+                            {
+                                dynamic obj = Newtonsoft.Json.JsonConvert.DeserializeObject(new System.IO.StreamReader(stream).ReadToEnd());
+                                ShowError((string)obj.reason ?? Properties.Strings.LoginError);
+                            }
+                            catch (Exception)
+                            {
+                                ShowError(Properties.Strings.LoginError);
+                            }
                         }
                     } else
                     {
@@ -153,6 +162,7 @@ namespace GalneFen
                 // a DWORD.
                 userKey.SetValue("isBusiness", (allowBusiness == 1));
                 userKey.SetValue("email", txtUsername.Text);
+                userKey.Close();
                 mainWindow.isBusiness = (allowBusiness == 1);
 
                 mainWindow.mainContentPage.mainPage.lblEmail.Content = txtUsername.Text;

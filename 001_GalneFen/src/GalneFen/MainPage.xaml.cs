@@ -164,6 +164,7 @@ namespace GalneFen
                     string locationCache = (string)key.GetValue("locationCache");
                     updateLocationsFromJSON(locationCache);
                 }
+                key.Close();
             }
 
             using (WebClient client = new WebClient()) {
@@ -209,6 +210,7 @@ namespace GalneFen
 
                 RegistryKey key = Registry.CurrentUser.OpenSubKey("SOFTWARE\\GalneFen", true);
                 key.SetValue("locationCache", responseInString);
+                key.Close();
             }
         }
 
@@ -226,13 +228,12 @@ namespace GalneFen
 
             locations.Clear();
             
+            // Streaming is disabled when any region says so.
+            Settings.setBool("disableStreaming", false);
             foreach(var region in json.data) {
 
                 if (region.disableStreaming != null && region.disableStreaming == "1") {
                     Settings.setBool("disableStreaming", true);
-                }
-                else {
-                    Settings.setBool("disableStreaming", false);
                 }
 
                 foreach (var city in region.cities) {
@@ -296,6 +297,9 @@ namespace GalneFen
                 }
                 locationDropdown.SetDetails(defaultLoc.country, defaultLoc.city, defaultLoc.city_id, defaultLoc.type, (string)key.GetValue("lastConnectedTitle"), (string)key.GetValue("lastConnectedIcon"));
             }
+            if (key != null) {
+                key.Close();
+            }
             PopulateSelector(mainWindow.mainContentPage.locationsPage.selector, false);
             
             return true;
@@ -322,6 +326,7 @@ namespace GalneFen
                         bestLocation = location;
                     }
                 }
+                key.Close();
             }
 
             if (type == "streaming") {
@@ -466,9 +471,10 @@ namespace GalneFen
             if (key == null) {
                 key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\GalneFen");
             }
-            key.DeleteValue("keyEntropy");
-            key.DeleteValue("keyCipherText");
-            key.DeleteValue("isBusiness");
+            key.DeleteValue("keyEntropy", false);
+            key.DeleteValue("keyCipherText", false);
+            key.DeleteValue("isBusiness", false);
+            key.Close();
             mainWindow.apiKey = "";
             mainWindow.StopClient();
             mainWindow.Width = 320;

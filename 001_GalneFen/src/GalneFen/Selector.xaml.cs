@@ -216,9 +216,11 @@ namespace GalneFen
             }
 
             // OpenSubKey returns null if the key is missing; the list is then not saved.
-            var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\GalneFen", true);
-            if (key != null)
-                key.SetValue("favourites", string.Join(",", favs));
+            using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\GalneFen", true))
+            {
+                if (key != null)
+                    key.SetValue("favourites", string.Join(",", favs));
+            }
         }
 
         private void selectorItem_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)

@@ -90,6 +90,7 @@ namespace GalneFen {
                 }
             } catch(Exception err) {
                 Console.WriteLine(err.Message);
+                this.loadingLabel.Content = "Could not get current features.";
             }
         }
         public void Update() {
@@ -103,6 +104,7 @@ namespace GalneFen {
                 // setChecked never raises BChecked or BUnchecked, so loading a value writes no
                 // setting and never opens the kill switch prompt.
                 chkStartAtStartup.setChecked((key.GetValue("galnefen") != null), false);
+                key.Close();
             }
 
             chkEnableKillSwitch.setChecked(Settings.getBool("killSwitchEnabled"), false);
@@ -141,6 +143,7 @@ namespace GalneFen {
             RegistryKey key = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
             if (key != null) {
                 key.SetValue("galnefen", ProgramFilesDir() + "\\GalneFen\\galnefen.exe /minimized");
+                key.Close();
             }
         }
 
@@ -148,6 +151,7 @@ namespace GalneFen {
             RegistryKey key = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
             if (key != null) {
                 key.DeleteValue("galnefen");
+                key.Close();
             }
         }
 

@@ -40,7 +40,8 @@ namespace SoftEther
             // prefix 5 reads 4 bytes, which matches names written with length+1 but no terminator.
             int size = System.Net.IPAddress.HostToNetworkOrder(BitConverter.ToInt32(Read(4), 0));
 
-            return Encoding.Default.GetString(Read(size - (extra ? 1 : 0)));
+            // UTF-8 also reads the ASCII that plain strings are written in.
+            return Encoding.UTF8.GetString(Read(size - (extra ? 1 : 0)));
         }
     }
 }

@@ -65,10 +65,13 @@ namespace SoftEther
             };
       this.stream.Write( buffer, 0, 24 );
       byte[] n = new byte[4];
-      // Only the 4-byte size word is read. Zero means the greeting was accepted.
-      this.stream.Read( n, 0, 4 );
+      // Only the 4-byte size word is read, until all four bytes are in. Zero means the greeting
+      // was accepted.
+      int got = 0, read;
+      while ( got < 4 && ( read = this.stream.Read( n, got, 4 - got ) ) > 0 )
+        got += read;
       int size = IPAddress.HostToNetworkOrder( BitConverter.ToInt32( n, 0 ) );
-      if ( size == 0 )
+      if ( got == 4 && size == 0 )
         this.loggedIn = true;
     }
 
@@ -89,11 +92,14 @@ namespace SoftEther
         this.stream.Write( p.GetBuffer().buffer, 0, p.GetBuffer().length );
 
         byte[] size = new byte[4];
-        // The reply starts with a big-endian byte count that excludes the count itself.
-        int avail = this.stream.Read( size, 0, 4 );
+        // The reply starts with a big-endian byte count that excludes the count itself. It may
+        // arrive split across reads.
+        int avail = 0, read;
+        while ( avail < 4 && ( read = this.stream.Read( size, avail, 4 - avail ) ) > 0 )
+          avail += read;
 
-        // avail == 0 on connection closed
-        if ( avail == 0 )
+        // avail < 4 on connection closed
+        if ( avail < 4 )
         {
           // Mapped to SocketException so callers see one exception type for any connection loss.
           throw new SocketException();
@@ -148,7 +154,7 @@ namespace SoftEther
         p.AddElement( new Element( "HideStatusWindow", 1 ) );
         // "/tcp" is appended to every hostname.
         p.AddElement( new Element( "Hostname", hostname + "/tcp", false ) );
-        p.AddElement( new Element( "Port", 443) );
+        p.AddElement( new Element( "Port", port ) );
         p.AddElement( new Element( "HubName", hubname, false ) );
         p.AddElement( new Element( "MaxConnection", 1 ) );
         p.AddElement( new Element( "NumRetry", -1 ) );

@@ -66,7 +66,7 @@ namespace SoftEther
             else if( type == ValueType.Data )
                 return dataValue.Length + 4;
             else if( type == ValueType.UnicodeString )
-                return stringValue.Length + 5;
+                return Encoding.UTF8.GetByteCount( stringValue ) + 5;
             else if( type == ValueType.Int64 )
                 return 8;
 
@@ -90,8 +90,9 @@ namespace SoftEther
         }
 
         /// <summary>
-        /// All counts are big-endian. Strings are encoded ASCII at one byte per character, so
-        /// Length equals the byte count, and non-ASCII characters become '?'.
+        /// All counts are big-endian. Plain strings are encoded ASCII at one byte per character, so
+        /// Length equals the byte count, and non-ASCII characters become '?'. Unicode strings are
+        /// encoded UTF-8.
         /// </summary>
         public ByteBuffer ToBytes()
         {
@@ -118,9 +119,10 @@ namespace SoftEther
             else if( type == ValueType.UnicodeString )
             {
                 // The prefix counts the written NUL: "ab" gives prefix 3 and 7 bytes in all.
-                ByteBuffer b = new ByteBuffer( stringValue.Length + 5 );
-                b.Add( BitConverter.GetBytes( System.Net.IPAddress.HostToNetworkOrder( this.stringValue.Length + 1 ) ), 4 );
-                b.Add( Encoding.ASCII.GetBytes( this.stringValue + "\0" ), this.stringValue.Length + 1 );
+                byte[] utf8 = Encoding.UTF8.GetBytes( this.stringValue + "\0" );
+                ByteBuffer b = new ByteBuffer( utf8.Length + 4 );
+                b.Add( BitConverter.GetBytes( System.Net.IPAddress.HostToNetworkOrder( utf8.Length ) ), 4 );
+                b.Add( utf8, utf8.Length );
                 return b;
             }
             else if( type == ValueType.Int64 )
