@@ -13,11 +13,7 @@ namespace SoftEther
     {
         public string name;
         public List<Value> values;
-        /// <summary>
-        /// Constructors store a Value.ValueType here through a cast, and ToBytes writes it as an
-        /// int.
-        /// </summary>
-        public ValueType type;
+        public Value.ValueType type;
 
         public override string ToString()
         {
@@ -41,7 +37,7 @@ namespace SoftEther
             return false;
         }
 
-        public Element(string name, ValueType type)
+        public Element(string name, Value.ValueType type)
         {
             this.name = name;
             this.type = type;
@@ -53,7 +49,7 @@ namespace SoftEther
         public Element(string name, Value value)
         {
             this.name = name;
-            this.type = (ValueType)value.type;
+            this.type = value.type;
             this.values = new List<Value>() { value };
         }
 
@@ -63,28 +59,28 @@ namespace SoftEther
         public Element( string name, string v, bool unicode = false )
         {
             this.name = name;
-            this.type = (ValueType)( unicode ? Value.ValueType.UnicodeString : Value.ValueType.String );
+            this.type = unicode ? Value.ValueType.UnicodeString : Value.ValueType.String;
             this.values = new List<Value>() { new Value( v, unicode ) };
         }
 
         public Element( string name, int v )
         {
             this.name = name;
-            this.type = (ValueType)Value.ValueType.Int;
+            this.type = Value.ValueType.Int;
             this.values = new List<Value>() { new Value( v ) };
         }
 
         public Element( string name, long v )
         {
             this.name = name;
-            this.type = (ValueType)Value.ValueType.Int64;
+            this.type = Value.ValueType.Int64;
             this.values = new List<Value>() { new Value( v ) };
         }
 
         public Element( string name, byte[] v )
         {
             this.name = name;
-            this.type = (ValueType)Value.ValueType.Data;
+            this.type = Value.ValueType.Data;
             this.values = new List<Value>() { new Value( v ) };
         }
 

@@ -135,7 +135,7 @@ namespace SoftEther
                 Value.ValueType type = (Value.ValueType)IPAddress.HostToNetworkOrder( BitConverter.ToInt32( b.Read( 4 ), 0 ) );
                 int vcount = IPAddress.HostToNetworkOrder( BitConverter.ToInt32( b.Read( 4 ), 0 ) );
 
-                Element e = new Element( name, (ValueType)type );
+                Element e = new Element( name, type );
 
                 for( int x = 0; x < vcount; x++ )
                 {

@@ -172,11 +172,7 @@ namespace SoftEther
     {
         public String name;
         public List<Value> values;
-        /// <summary>
-        /// Declared as System.ValueType, so it holds a boxed Value.ValueType. ToBytes relies on
-        /// (int)type unboxing it to the wire code.
-        /// </summary>
-        public ValueType type;
+        public Value.ValueType type;
 
         public override string ToString()
         {
@@ -207,7 +203,7 @@ namespace SoftEther
             return false;
         }
 
-        public Element(String name, ValueType type)
+        public Element(String name, Value.ValueType type)
         {
             this.name = name;
             this.type = type;

@@ -14,7 +14,7 @@ namespace SoftEther
         public string name;
         public List<Value> values;
 
-        public ValueType type;
+        public Value.ValueType type;
         
         public override string ToString()
         {
@@ -44,7 +44,7 @@ namespace SoftEther
         /// <summary>
         /// Starts with no values; callers add them with AddValue.
         /// </summary>
-        public Element(string name, ValueType type) {
+        public Element(string name, Value.ValueType type) {
             this.name = name;
             this.type = type;
             this.values = new List<Value>();
@@ -55,7 +55,7 @@ namespace SoftEther
         public Element(string name, Value value)
         {
             this.name = name;
-            this.type = (ValueType)value.type;
+            this.type = value.type;
             
             this.values = new List<Value>() {
                 value
