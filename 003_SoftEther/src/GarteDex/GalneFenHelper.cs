@@ -263,18 +263,18 @@ namespace GarteDex
                         }
                         else if (args[0] == "ovpn_setup")
                         {
-                            string host = args[args.Length - 2];
-                            string port = args[args.Length - 1];
-                            string cname = "";
+                            string username = args[args.Length - 2];
+                            string password = args[args.Length - 1];
+                            string configPath = "";
                             for (int i = 1; i < args.Length - 2; i++)
                             {
-                                if (cname != "")
+                                if (configPath != "")
                                 {
-                                    cname += " ";
+                                    configPath += " ";
                                 }
-                                cname += args[i];
+                                configPath += args[i];
                             }
-                            ovpn.setup(cname, host, port);
+                            ovpn.setup(configPath, username, password);
                             namedPipeServer.Write(Encoding.UTF8.GetBytes("done"), 0, 4);
                         }
                         else if (args[0] == "ovpn_connect")
@@ -716,12 +716,11 @@ namespace GarteDex
 
                 foreach (String cmd in staticRouteCmds)
                 {
-                    String localCmd = (String)cmd.Clone();
                     new Thread(() =>
                     {
                         try
                         {
-                            execOutput("netsh", localCmd);
+                            execOutput("netsh", cmd);
                         }
                         finally
                         {
@@ -833,8 +832,8 @@ namespace GarteDex
                             }
                             else if (parts[3] == "0.0.0.0/0")
                             {
-                                staticRouteCmds.Add("int ipv4 add route 0.0.0.0/0 " + parts[4] + " " + parts[5] + " metric=" + parts[2]);;
-                                staticRouteOrigCmds.Add("int ipv4 del route 0.0.0.0/0 " + parts[4] + " " + parts[5]);;
+                                staticRouteCmds.Add("int ipv4 add route 0.0.0.0/0 " + parts[4] + " " + parts[5] + " metric=" + parts[2]);
+                                staticRouteOrigCmds.Add("int ipv4 del route 0.0.0.0/0 " + parts[4] + " " + parts[5]);
                                 execOutput("netsh", "int ipv4 del route 0.0.0.0/0 " + parts[4] + " " + parts[5]);
                             }
                         }

@@ -203,8 +203,8 @@ namespace GarteDex
 
                 if (description == "TAP-Windows Adapter V9")
                 {
-                    string result = execOutput("netsh", String.Format("int ipv4 add route 0.0.0.0/1 {0} 10.4.0.1 metric=0", nicIndex));
-                    result = execOutput("netsh", String.Format("int ipv4 add route 128.0.0.0/1 {0} 10.4.0.1 metric=0", nicIndex));
+                    execOutput("netsh", String.Format("int ipv4 add route 0.0.0.0/1 {0} 10.4.0.1 metric=0", nicIndex));
+                    execOutput("netsh", String.Format("int ipv4 add route 128.0.0.0/1 {0} 10.4.0.1 metric=0", nicIndex));
                 }
             }
         }
@@ -225,9 +225,9 @@ namespace GarteDex
                 pProcess.StartInfo.UseShellExecute = false;
                 pProcess.Start();
 
-                string myString = pProcess.StandardOutput.ReadToEnd();
+                string output = pProcess.StandardOutput.ReadToEnd();
                 pProcess.WaitForExit();
-                return myString;
+                return output;
             }
         }
 
@@ -290,10 +290,8 @@ namespace GarteDex
                     // whose content is not used. Any failure falls back to killing the process.
                     ns.Write(data, 0, data.Length);
 
-                    string responseData = String.Empty;
-
                     // Receive the TcpServer.response.
-                    int bytes = ns.Read(data, 0, data.Length);
+                    ns.Read(data, 0, data.Length);
 
                     ns.Close();
                     tcpClient.Close();
