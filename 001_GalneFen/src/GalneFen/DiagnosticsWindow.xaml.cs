@@ -103,8 +103,6 @@ namespace GalneFen
                                 if (pack == null)
                                 {
                                     this.addToLog("--- No Account");
-
-                                    DateTime dt = DateTime.Now;
                                 }
                                 else
                                 {

@@ -79,14 +79,14 @@ namespace GalneFen
         /// </summary>
         public static long PingHost(string nameOrAddress)
         {
-            long pingable = 0;
+            long roundtripTime = 0;
             Ping pinger = null;
             
             try
             {
                 pinger = new Ping();
                 PingReply reply = pinger.Send(nameOrAddress);
-                pingable = reply.Status == IPStatus.Success
+                roundtripTime = reply.Status == IPStatus.Success
                     ? reply.RoundtripTime : 999999;
             }
             catch (PingException)
@@ -101,7 +101,7 @@ namespace GalneFen
                 }
             }
 
-            return pingable;
+            return roundtripTime;
         }        
     }
 }

@@ -64,20 +64,20 @@ namespace GalneFen
             RegistryKey baseKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\GalneFen", true);
             if (baseKey != null)
             {
-                baseKey.SetValue("lastConnected", (int)cityId);
-                baseKey.SetValue("lastConnectedCountry", (string)country);
-                baseKey.SetValue("lastConnectedCity", (string)city);
-                baseKey.SetValue("lastConnectedType", (string)type);
+                baseKey.SetValue("lastConnected", cityId);
+                baseKey.SetValue("lastConnectedCountry", country);
+                baseKey.SetValue("lastConnectedCity", city);
+                baseKey.SetValue("lastConnectedType", type);
 
                 // A null title or icon leaves the previously stored value in place.
                 if (title != null)
                 {
-                    baseKey.SetValue("lastConnectedTitle", (string)title);
+                    baseKey.SetValue("lastConnectedTitle", title);
                 }
 
                 if(icon != null)
                 {
-                    baseKey.SetValue("lastConnectedIcon", (string)icon);
+                    baseKey.SetValue("lastConnectedIcon", icon);
                 }
                 baseKey.Close();
             }

@@ -73,35 +73,30 @@ namespace GalneFen
             loginInitiated = false;
             if (e.Error != null)
             {
-                if(typeof(System.Net.WebException) != null)
+                System.Net.WebException webError = e.Error.GetBaseException() as System.Net.WebException;
+                // Response is null when no HTTP reply arrived, e.g. a connection failure;
+                // those cases show the generic error.
+                System.Net.WebResponse error = webError != null ? webError.Response : null;
+
+                if (error != null)
                 {
-                    System.Net.WebException webError = e.Error.GetBaseException() as System.Net.WebException;
-                    // Response is null when no HTTP reply arrived, e.g. a connection failure;
-                    // those cases show the generic error.
-                    System.Net.WebResponse error = webError != null ? webError.Response : null;
-
-                    if (error != null)
+                    using (var stream = error.GetResponseStream())
                     {
-                        using (var stream = error.GetResponseStream())
+                        // A body that is not JSON with a reason, e.g. an HTML error page, shows
+                        // the generic error.
+                        try
                         {
-                            // A body that is not JSON with a reason, e.g. an HTML error page, shows
-                            // the generic error.
-                            try
-                            {
-                                dynamic obj = Newtonsoft.Json.JsonConvert.DeserializeObject(new System.IO.StreamReader(stream).ReadToEnd());
-                                ShowError((string)obj.reason ?? Properties.Strings.LoginError);
-                            }
-                            catch (Exception)
-                            {
-                                ShowError(Properties.Strings.LoginError);
-                            }
+                            dynamic obj = Newtonsoft.Json.JsonConvert.DeserializeObject(new System.IO.StreamReader(stream).ReadToEnd());
+                            ShowError((string)obj.reason ?? Properties.Strings.LoginError);
                         }
-                    } else
-                    {
-                        ShowError(Properties.Strings.LoginError);
+                        catch (Exception)
+                        {
+                            ShowError(Properties.Strings.LoginError);
+                        }
                     }
-
-                    
+                } else
+                {
+                    ShowError(Properties.Strings.LoginError);
                 }
                 txtUsername.IsEnabled = true;
                 txtPassword.IsEnabled = true;
@@ -112,8 +107,7 @@ namespace GalneFen
                 return;
             } else
             {
-                byte[] result = e.Result;
-                dynamic obj = Newtonsoft.Json.JsonConvert.DeserializeObject(System.Text.Encoding.UTF8.GetString(result));
+                dynamic obj = Newtonsoft.Json.JsonConvert.DeserializeObject(System.Text.Encoding.UTF8.GetString(e.Result));
                 loginInitiated = false;
                 txtUsername.Focus();
                 // An HTTP success can still carry result "fail"; its reason is shown and the form

@@ -102,8 +102,8 @@ namespace GalneFen
         private void btnTab5_Click(object sender, RoutedEventArgs e)
         {
             var window = ((MainWindow)Application.Current.MainWindow);
-            // Diagnostics are enabled only when the window's status casts to 0.
-            if ((int)window.status == 0)
+            // Diagnostics are enabled only while disconnected.
+            if (window.status == MainWindow.ConnectionStatus.Disconnected)
             {
                 supportPage.btnDiagnostics.IsEnabled = true;
             }

@@ -95,8 +95,7 @@ namespace GalneFen
             mainWindow = (MainWindow)Application.Current.MainWindow;
 
             if (e.Error == null) {
-                byte[] raw = (byte[])e.Result;
-                string responseInString = Encoding.UTF8.GetString(raw);
+                string responseInString = Encoding.UTF8.GetString(e.Result);
 
                 dynamic json;
                 try {
@@ -203,8 +202,7 @@ namespace GalneFen
                 return;
             }
 
-            byte[] raw = (byte[])e.Result;
-            string responseInString = Encoding.UTF8.GetString(raw);
+            string responseInString = Encoding.UTF8.GetString(e.Result);
 
             if (updateLocationsFromJSON(responseInString)) {
 

@@ -65,7 +65,6 @@ namespace GalneFen
         {
             // Tag links the star grid back to its item so the favourite handler can find the
             // location.
-            MainWindow mw = (MainWindow)Application.Current.MainWindow;
             SelectorItem control = new SelectorItem(this, location);
             grid.Children.Add(control);
             items.Add(control);
@@ -83,7 +82,6 @@ namespace GalneFen
         public SelectorItem AddItem(Location location, string title, string description, string icon)
         {
             // Streaming entries get no favourite toggle; Update collapses their star.
-            var mw = (MainWindow)Application.Current.MainWindow;
             SelectorItem control = new SelectorItem(this, location, title, description, icon);
             grid.Children.Add(control);
             items.Add(control);
@@ -358,7 +356,6 @@ namespace GalneFen
             // The flag and target location are set before DoDisconnect is called.
             mw.doReconnect = true;
             mw.mainContentPage.fraPages.Navigate(mw.mainContentPage.mainPage);
-            new System.ComponentModel.BackgroundWorker();
             mw.mainContentPage.mainPage.SetConnectLocation(reconnectLocation);
             mw.DoDisconnect();
         }

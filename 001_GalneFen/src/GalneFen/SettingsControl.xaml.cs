@@ -59,8 +59,7 @@ namespace GalneFen {
         private void UpdateFeaturesCompleted(object sender, UploadDataCompletedEventArgs e) {
             try {
                 if (e.Error==null) {
-                    var responseData = e.Result;
-                    dynamic resp = JsonConvert.DeserializeObject(Encoding.UTF8.GetString(responseData));
+                    dynamic resp = JsonConvert.DeserializeObject(Encoding.UTF8.GetString(e.Result));
                     Console.WriteLine(resp);
                     // This removes the loading label only on success; on failure the label stays
                     // and its text is changed instead.

@@ -37,11 +37,11 @@ namespace GalneFen {
         /// </summary>
         private void update(bool noAnimation = false) {
             if(isChecked) {
-                eliKnob.BeginAnimation(Grid.MarginProperty, new ThicknessAnimation(new Thickness(26, 2, 0, 2), TimeSpan.FromMilliseconds(noAnimation == true ? 0 : 200)));
+                eliKnob.BeginAnimation(Grid.MarginProperty, new ThicknessAnimation(new Thickness(26, 2, 0, 2), TimeSpan.FromMilliseconds(noAnimation ? 0 : 200)));
                 eliKnob.Fill = new SolidColorBrush(Color.FromRgb(0, 122, 204));
             } else {
                 eliKnob.Fill = new SolidColorBrush(Color.FromRgb(207, 207, 207));
-                eliKnob.BeginAnimation(Grid.MarginProperty, new ThicknessAnimation(new Thickness(3, 2, 0, 2), TimeSpan.FromMilliseconds(noAnimation == true ? 0 : 200)));
+                eliKnob.BeginAnimation(Grid.MarginProperty, new ThicknessAnimation(new Thickness(3, 2, 0, 2), TimeSpan.FromMilliseconds(noAnimation ? 0 : 200)));
             }
         }
         public void setChecked(bool c, bool noAnimation = false) {
