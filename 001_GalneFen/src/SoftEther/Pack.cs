@@ -163,8 +163,8 @@ namespace SoftEther
                     else if( type == Value.ValueType.Data )
                     {
                         // Data values carry their own big-endian byte count before the bytes.
-                        int val = IPAddress.HostToNetworkOrder( BitConverter.ToInt32( b.Read( 4 ), 0 ) );
-                        Value v = new Value( b.Read(val) );
+                        int len = IPAddress.HostToNetworkOrder( BitConverter.ToInt32( b.Read( 4 ), 0 ) );
+                        Value v = new Value( b.Read(len) );
                         e.AddValue( v );
                     }
                 }

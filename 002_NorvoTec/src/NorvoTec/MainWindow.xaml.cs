@@ -169,7 +169,7 @@ namespace NorvoTec
                             }
                         }
                     }
-                    catch (System.Security.SecurityException ex)
+                    catch (System.Security.SecurityException)
                     {
                         continue;                        
                     }
@@ -202,7 +202,7 @@ namespace NorvoTec
                                 rk2_net_adapter = rk2;
                             }
                         }
-                        catch (System.Security.SecurityException ex)
+                        catch (System.Security.SecurityException)
                         {
                             continue;
                         }

@@ -30,7 +30,7 @@ namespace SoftEther
             {
                 client = new TcpClient(this.hostname, this.port);
             }
-            catch(SocketException ex)
+            catch(SocketException)
             {
                 loggedIn = false;
                 throw;
@@ -140,7 +140,7 @@ namespace SoftEther
                 Pack ret = SendPack(p);
                 return ret.elements.Count == 0;
             }
-            catch (SocketException ex)
+            catch (SocketException)
             {
                 throw;
             }            
@@ -174,7 +174,7 @@ namespace SoftEther
                 Pack ret = SendPack(p);
                 return ret.elements.Count == 0;
             }
-            catch (SocketException ex)
+            catch (SocketException)
             {
                 throw;
             }
@@ -190,7 +190,7 @@ namespace SoftEther
                 Pack ret = SendPack(p);
                 return ret;
             }
-            catch (SocketException ex)
+            catch (SocketException)
             {
                 throw;
             }
@@ -207,7 +207,7 @@ namespace SoftEther
                 Pack ret = SendPack(p);
                 return ret.elements.Count == 0;
             }
-            catch (SocketException ex)
+            catch (SocketException)
             {
                 throw;
             }
@@ -224,7 +224,7 @@ namespace SoftEther
                 Pack ret = SendPack(p);
                 return ret.elements.Count == 0;
             }
-            catch (SocketException ex)
+            catch (SocketException)
             {
                 throw;
             }
@@ -241,7 +241,7 @@ namespace SoftEther
                 Pack ret = SendPack(p);
                 return ret.elements.Count == 0;
             }
-            catch (SocketException ex)
+            catch (SocketException)
             {
                 throw;
             }
@@ -269,7 +269,7 @@ namespace SoftEther
                 }
                 return ret;
             }
-            catch (SocketException ex)
+            catch (SocketException)
             {
                 throw;
             }
@@ -296,7 +296,7 @@ namespace SoftEther
                 }
                 return true;
             }
-            catch (SocketException ex)
+            catch (SocketException)
             {
                 throw;
             }

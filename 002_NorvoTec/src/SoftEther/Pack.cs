@@ -128,8 +128,8 @@ namespace SoftEther
                 String name = b.ReadString(true);
                 Value.ValueType type = (Value.ValueType)IPAddress.HostToNetworkOrder(BitConverter.ToInt32(b.Read(4), 0));
                 Element e = new Element(name, type);
-                int numbValues = IPAddress.HostToNetworkOrder(BitConverter.ToInt32(b.Read(4), 0));
-                for (int j = 0; j < numbValues; j++)
+                int numValues = IPAddress.HostToNetworkOrder(BitConverter.ToInt32(b.Read(4), 0));
+                for (int j = 0; j < numValues; j++)
                 {
                     if (type == Value.ValueType.Int)
                     {
@@ -341,7 +341,7 @@ namespace SoftEther
             }
             else if (type == ValueType.Int64)
             {
-                return 4 + 4;
+                return 8;
             }
             else return 0;
         }
@@ -456,7 +456,7 @@ namespace SoftEther
             // Decodes as UTF-8, which also reads the ASCII that plain strings are written in. With
             // extra set, one byte less than the stated length is read, matching how element names
             // are written.
-            return Encoding.UTF8.GetString(Read(len - (extra == true ? 1 : 0)));
+            return Encoding.UTF8.GetString(Read(len - (extra ? 1 : 0)));
         }
     }
 }
