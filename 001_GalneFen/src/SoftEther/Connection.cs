@@ -1,4 +1,3 @@
-using Newtonsoft.Json;
 using System;
 using System.IO;
 using System.Net;
@@ -38,8 +37,8 @@ namespace SoftEther
     }
 
     /// <summary>
-    /// loggedIn becomes true only when the reply to the greeting carries a zero size. A nonzero
-    /// size leaves it false with the socket still open.
+    /// loggedIn becomes true only when the reply to the greeting carries a zero status. A nonzero
+    /// status leaves it false with the socket still open.
     /// </summary>
     private void Connect()
     {
@@ -54,7 +53,7 @@ namespace SoftEther
 
       }
       this.stream = client.GetStream();
-      // Must be written unchanged and in full before the size word is read.
+      // Must be written unchanged and in full before the status word is read.
       byte[] buffer = new byte[]{
                 0, 0, 0, 1,
                 0xF9, 0x6C, 0xEA, 0x19,
@@ -64,14 +63,14 @@ namespace SoftEther
                 0x77, 0x08, 0xc0, 0xEF,
             };
       this.stream.Write( buffer, 0, 24 );
-      byte[] n = new byte[4];
-      // Only the 4-byte size word is read, until all four bytes are in. Zero means the greeting
+      byte[] reply = new byte[4];
+      // Only the 4-byte status word is read, until all four bytes are in. Zero means the greeting
       // was accepted.
       int got = 0, read;
-      while ( got < 4 && ( read = this.stream.Read( n, got, 4 - got ) ) > 0 )
+      while ( got < 4 && ( read = this.stream.Read( reply, got, 4 - got ) ) > 0 )
         got += read;
-      int size = IPAddress.HostToNetworkOrder( BitConverter.ToInt32( n, 0 ) );
-      if ( got == 4 && size == 0 )
+      int status = IPAddress.HostToNetworkOrder( BitConverter.ToInt32( reply, 0 ) );
+      if ( got == 4 && status == 0 )
         this.loggedIn = true;
     }
 
