@@ -14,7 +14,7 @@ namespace GalneFen.Tests
     /// Plays the SoftEther client's management port on 127.0.0.1 for one connection: it keeps the
     /// 24-byte greeting, answers it with status, then parses each request and answers it with
     /// reply(request). A null reply closes the connection. The wire format is the same in every
-    /// copy of the library, so 003's Pack reads and writes it here.
+    /// copy of the library, so GarteDex's Pack reads and writes it here.
     /// </summary>
     sealed class FakeManagementPort : IDisposable
     {

@@ -11,7 +11,7 @@ using Xunit;
 namespace GalneFen.Tests
 {
     /// <summary>
-    /// The SoftEther client protocol, on the helper's (003) copy of the library.
+    /// The SoftEther client protocol, on the helper's (GarteDex) copy of the library.
     /// </summary>
     public class SoftEtherProtocolTests
     {
