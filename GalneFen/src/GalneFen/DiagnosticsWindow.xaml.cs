@@ -256,7 +256,7 @@ namespace GalneFen
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
-                    Console.WriteLine(ex.StackTrace.ToString());
+                    Console.WriteLine(ex.StackTrace);
                 }
             });
 

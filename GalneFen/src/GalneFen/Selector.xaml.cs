@@ -99,14 +99,12 @@ namespace GalneFen
             // While the reconnect prompt is visible, every list handler returns early so the list
             // ignores input.
             if (dialog.Visibility == Visibility.Visible) return;
-            Color c;
             Grid g = (Grid)sender;
             SelectorItem i = (SelectorItem)g.Tag;
 
             // The connected entry ignores input and keeps its background.
             if (i.location.connected) return;
-            c = Colors.Transparent;
-            g.Background = new SolidColorBrush(c);
+            g.Background = new SolidColorBrush(Colors.Transparent);
 
             connectMouseDown = null;
         }
@@ -114,15 +112,13 @@ namespace GalneFen
         private void ImgConnectGrid_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             if (dialog.Visibility == Visibility.Visible) return;
-            Color c;
             Grid g = (Grid)sender;
             SelectorItem i = (SelectorItem)g.Tag;
 
             if (i.location.connected) return;
             MainWindow mw = (MainWindow)Application.Current.MainWindow;
 
-            c = Colors.Transparent;
-            g.Background = new SolidColorBrush(c);
+            g.Background = new SolidColorBrush(Colors.Transparent);
 
             if (connectMouseDown == i)
             {
@@ -143,14 +139,12 @@ namespace GalneFen
         private void ImgConnectGrid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             if (dialog.Visibility == Visibility.Visible) return;
-            Color c;
             Grid g = (Grid)sender;
             SelectorItem i = (SelectorItem)g.Tag;
 
             if (i.location.connected) return;
             connectMouseDown = i;
-            c = (Color)(ColorConverter.ConvertFromString("#DDDDDD"));
-            g.Background = new SolidColorBrush(c);
+            g.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#DDDDDD"));
             e.Handled = true;
         }
 
@@ -172,7 +166,7 @@ namespace GalneFen
             if (dialog.Visibility == Visibility.Visible) return;
             SelectorItem i = (SelectorItem)sender;
             if (i.location.connected) return;
-            i.Background = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#DDDDDD")));
+            i.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#DDDDDD"));
             itemMouseDown = i;
         }
 
