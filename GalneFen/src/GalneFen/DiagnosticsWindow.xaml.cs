@@ -296,15 +296,12 @@ namespace GalneFen
             string[] parts = cmd.Split(new[] { ' ' }, 2);
             using (Process p = new Process())
             {
-                p.StartInfo.UseShellExecute = true;
+                p.StartInfo.UseShellExecute = false;
                 p.StartInfo.RedirectStandardOutput = true;
                 p.StartInfo.FileName = parts[0];
                 p.StartInfo.Arguments = parts[1];
                 p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 p.StartInfo.CreateNoWindow = true;
-                // This later assignment is the one in effect, and output redirection requires it to
-                // be false.
-                p.StartInfo.UseShellExecute = false;
 
                 p.Start();
                 // Output is read fully before WaitForExit, so a full pipe cannot stall the child.

@@ -951,7 +951,6 @@ namespace GarteDex
                 p.StartInfo.Arguments = args;
                 p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 p.StartInfo.CreateNoWindow = true;
-                p.StartInfo.UseShellExecute = false;
                 p.Start();
 
                 string output = p.StandardOutput.ReadToEnd();

@@ -222,7 +222,6 @@ namespace GarteDex
                 pProcess.StartInfo.Arguments = args;
                 pProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 pProcess.StartInfo.CreateNoWindow = true;
-                pProcess.StartInfo.UseShellExecute = false;
                 pProcess.Start();
 
                 string output = pProcess.StandardOutput.ReadToEnd();
