@@ -65,8 +65,8 @@ namespace GarteDex
         {
             dbg("SetStatus(): " + s);
             status = s;
-            byte[] conn = Encoding.ASCII.GetBytes(s.ToString() + " " + connectedAt.ToString());
-            File.WriteAllBytes(ProgramFilesDir() + "\\GalneFen\\status", conn);
+            byte[] statusLine = Encoding.ASCII.GetBytes(s.ToString() + " " + connectedAt.ToString());
+            File.WriteAllBytes(ProgramFilesDir() + "\\GalneFen\\status", statusLine);
         }
         /// <summary>
         /// Returns the ProgramFiles(x86) folder on 64-bit Windows, whether this process is 64-bit
@@ -137,8 +137,8 @@ namespace GarteDex
                 {                    
                     if (e.Data != null)
                     {
-                        byte[] conn = Encoding.ASCII.GetBytes(e.Data + "\r\n");
-                        vpnlog.Write(conn, 0, conn.Length);
+                        byte[] line = Encoding.ASCII.GetBytes(e.Data + "\r\n");
+                        vpnlog.Write(line, 0, line.Length);
 
                         Console.WriteLine(e.Data);
                         // At most 6 parts, so the sixth keeps the rest of the line after five
